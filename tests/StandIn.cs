@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using Xunit;
+
+// Mono can fail with "Invalid Image" when two threads load the tool's exe at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MyCommunityConfiguratorUpdateTool.Tests
 {
