@@ -92,7 +92,7 @@ namespace MyCommunityConfiguratorUpdateTool
                     }
                     else if (cultureArray.Count == 1)
                     {
-                        culture = (string)cultureArray[0];
+                        culture = isEnFound ? "en" : (string)cultureArray[0];
                     }
                     else if (cultureArray.Count > 1)
                     {
