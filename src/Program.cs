@@ -17,9 +17,9 @@ namespace MyCommunityConfiguratorUpdateTool
         private const string TreeTransformationNewDefault = "_TreeTransformation";
         private const string TreeTransformationExt = ".xml";
         private const string DNAportalPathTemplate = @"{0}\Data\IA\DNAreport\_DNAportal";
-        private const string NeutralResourceAssebmlyPathTemplate =
+        private const string NeutralResourceAssemblyPathTemplate =
             @"{0}\IA\DNAdata\Mimelix.DNAreport.Repository.TreeMapping\Mimelix.DNAreport.Repository.TreeMapping.dll";
-        private const string ResourceAssebmliesPathTemplate =
+        private const string ResourceAssembliesPathTemplate =
             @"{0}\IA\DNAdata\shared\{1}\Metso.DNAreport.Repository.TreeMapping.resources.dll";
         private const string LogName = "TreeUpdate.log";
 
@@ -179,10 +179,10 @@ namespace MyCommunityConfiguratorUpdateTool
             // to a satellite under shared\<culture>.
             if (culture.Equals("en"))
             {
-                return string.Format(NeutralResourceAssebmlyPathTemplate, dnaPath);
+                return string.Format(NeutralResourceAssemblyPathTemplate, dnaPath);
             }
 
-            return string.Format(ResourceAssebmliesPathTemplate, dnaPath, culture);
+            return string.Format(ResourceAssembliesPathTemplate, dnaPath, culture);
         }
 
         // Convert TreeTransformation_en.xml to TreeTransformation.xml
