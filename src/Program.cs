@@ -12,7 +12,7 @@ namespace MyCommunityConfiguratorUpdateTool
     {
         private const string NeutralLocalizationNamespace = "Mimelix.DNAreport.Repository.Strings";
         private const string LocalizationNamespace = "Mimelix.DNAreport.Repository.Strings.{0}";
-        private const string TreeTransformation = "TreeTransformation_";
+        private const string TreeTransformationOld = "TreeTransformation_";
         private const string TreeTransformationNew = "TreeTransformation";
         private const string TreeTransformationNewDefault = "_TreeTransformation";
         private const string TreeTransformationExt = ".xml";
@@ -45,14 +45,14 @@ namespace MyCommunityConfiguratorUpdateTool
                     // The third test requires at least one character between the prefix and
                     // ".xml", so "TreeTransformation_.xml" is rejected instead of yielding an
                     // empty culture.
-                    if (curFileName.StartsWith(TreeTransformation.ToLower())
+                    if (curFileName.StartsWith(TreeTransformationOld.ToLower())
                          && curFileName.EndsWith(TreeTransformationExt)
-                         && curFileName.LastIndexOf(TreeTransformationExt) - TreeTransformation.ToLower().Length > 0)
+                         && curFileName.LastIndexOf(TreeTransformationExt) - TreeTransformationOld.ToLower().Length > 0)
                     {
                         // For "TreeTransformation_fi.xml" the prefix is 19 characters and ".xml"
                         // starts at index 21, giving a length of 2 and the culture "fi".
-                        string currentCulture = curFileName.Substring(TreeTransformation.Length,
-                            curFileName.LastIndexOf(TreeTransformationExt) - TreeTransformation.Length).ToLower();
+                        string currentCulture = curFileName.Substring(TreeTransformationOld.Length,
+                            curFileName.LastIndexOf(TreeTransformationExt) - TreeTransformationOld.Length).ToLower();
                         // "zh" is accepted without calling GetCultureInfo; any other name that
                         // GetCultureInfo rejects is dropped silently by the empty catch.
                         if (currentCulture == "zh")
@@ -110,7 +110,7 @@ namespace MyCommunityConfiguratorUpdateTool
 
                     // The file name is rebuilt from the lowercased culture, so on a case-sensitive
                     // file system it may differ in case from the file actually found.
-                    result = TreeTransformation + culture + TreeTransformationExt;
+                    result = TreeTransformationOld + culture + TreeTransformationExt;
                 }
             }
 
