@@ -29,7 +29,7 @@ namespace MyCommunityConfiguratorUpdateTool
 
             // Once TreeTransformation.xml exists the conversion is treated as done, and this
             // returns null even if old per-culture files remain, so Main skips conversion.
-            if(File.Exists(Path.Combine(dirPath, "TreeTransformation.xml")))
+            if(File.Exists(Path.Combine(dirPath, TreeTransformationNew + TreeTransformationExt)))
                 return null;
 
             ArrayList cultureArray = new ArrayList();
@@ -63,7 +63,7 @@ namespace MyCommunityConfiguratorUpdateTool
                         {
                             try
                             {
-                                CultureInfo ci = CultureInfo.GetCultureInfo(currentCulture);
+                                CultureInfo.GetCultureInfo(currentCulture);
                                 cultureArray.Add(currentCulture);
                             }
                             catch
@@ -136,14 +136,14 @@ namespace MyCommunityConfiguratorUpdateTool
                         && curNode.Attributes["Path"].Value.Equals(path))
 
                     {
-                        if (curNode.Attributes["Name"].Value.ToString().StartsWith("$")
-                            && curNode.Attributes["Name"].Value.ToString().EndsWith("$"))
+                        if (curNode.Attributes["Name"].Value.StartsWith("$")
+                            && curNode.Attributes["Name"].Value.EndsWith("$"))
                         {
                             // "$TaskScheduler$" yields "TaskScheduler". A bare "$" passes both
                             // tests and would make Substring throw, because the requested length
                             // is -1.
-                            result = curNode.Attributes["Name"].Value.ToString()
-                                .Substring(1, curNode.Attributes["Name"].Value.ToString().Length - 2);
+                            result = curNode.Attributes["Name"].Value
+                                .Substring(1, curNode.Attributes["Name"].Value.Length - 2);
                         }
                         break;
                     }
@@ -281,7 +281,7 @@ namespace MyCommunityConfiguratorUpdateTool
                             // false, so such nodes are skipped rather than failing.
                             string translation = resourceManager.GetString(resourceKey);
 
-                            //Skip if loaded transaltion does not correspond to the node name from configuration.
+                            //Skip if loaded translation does not correspond to the node name from configuration.
                             if (renamedNode.Attributes["Name"].Value.Equals(translation))
                             {
                                 // 2. Copy node with new Name and new Path
